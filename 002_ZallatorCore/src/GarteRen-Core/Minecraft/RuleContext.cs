@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 
 namespace Zallator.Core.Minecraft;
@@ -7,10 +8,10 @@ namespace Zallator.Core.Minecraft;
 /// </summary>
 public sealed class RuleContext
 {
-    public string OsName { get; init; }
-    public string OsArch { get; init; }
-    public string OsVersion { get; init; }
-    public bool Is64Bit { get; init; }
+    public string OsName { get; init; } = "windows";
+    public string OsArch { get; init; } = RuntimeInformation.OSArchitecture == Architecture.X86 ? "x86" : RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
+    public string OsVersion { get; init; } = Environment.OSVersion.Version.ToString();
+    public bool Is64Bit { get; init; } = Environment.Is64BitOperatingSystem;
     public HashSet<string> Features { get; } = new(StringComparer.Ordinal);
 
     /// <summary>Массив правил Mojang: последнее совпавшее правило определяет разрешение;
