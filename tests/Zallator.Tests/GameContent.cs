@@ -107,8 +107,7 @@ public sealed class GameContent
         GameService service, LauncherManifest manifest, PlayOptions options, List<InstallSnapshot>? progress = null)
     {
         var game = await service.PrepareAsync(manifest, manifest.Servers[0], options, progress is null ? null : progress.Add, default);
-        foreach (var exe in Directory.EnumerateFiles(Path.GetDirectoryName(game.Java.JavaExe)!))
-            File.SetUnixFileMode(exe, (UnixFileMode)0b111_101_101);
+        GiveRunBits(service);
         using var session = await service.LaunchAsync(game, options, default);
         var output = new List<string>();
         var exited = new TaskCompletionSource<int>();
@@ -117,6 +116,20 @@ public sealed class GameContent
         if (session.Process.HasExited) session.Process.WaitForExit();
         var code = await exited.Task.WaitAsync(TimeSpan.FromSeconds(30));
         lock (output) return (game, output.ToList(), code);
+    }
+
+    /// <summary>Prepares the vanilla pack, so that the runtime's java.exe runs Forge's processors.</summary>
+    public static async Task InstallRuntimeAsync(GameService service)
+    {
+        var vanilla = Manifest();
+        await service.PrepareAsync(vanilla, vanilla.Servers[0], new PlayOptions { Nickname = "Steve" }, null, default);
+        GiveRunBits(service);
+    }
+
+    private static void GiveRunBits(GameService service)
+    {
+        foreach (var exe in Directory.EnumerateFiles(service.Paths.Runtime, "*.exe", SearchOption.AllDirectories))
+            File.SetUnixFileMode(exe, (UnixFileMode)0b111_101_101);
     }
 
     public static byte[] Zip(params (string Name, string Text)[] entries)
