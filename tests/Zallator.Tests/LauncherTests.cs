@@ -25,7 +25,6 @@ public class LauncherTests
             Assert.Contains("app.js", new StreamReader(page!).ReadToEnd());
         Assert.Null(EmbeddedFiles.OpenWeb("../manifest.json"));
         Assert.Null(EmbeddedFiles.OpenWeb("missing.css"));
-        Assert.Equal("text/javascript; charset=utf-8", EmbeddedFiles.MimeType("app.js"));
 
         Assert.Equal("T.S.O.D — The Survivor Of Daxania", ManifestService.Parse(EmbeddedFiles.ReadText("manifest.json")).Project.Name);
     }

@@ -35,6 +35,9 @@ public class PackTests
         string Read(string path) => File.ReadAllText(Path.Combine(game.InstanceDir, path));
         Assert.Equal(("a", "b", "fov:70", "skin"), (Read("mods/a.jar"), Read("mods/b.jar"), Read("options.txt"), Read("skins/skin.png")));
         Assert.True(service.IsReady(v1, v1.Servers[0]));
+        Assert.Equal(v1.Packs["main"].Source!.Size, service.CacheSize());
+        service.ClearCache();
+        Assert.Equal(0, service.CacheSize());
 
         File.WriteAllText(Path.Combine(game.InstanceDir, "options.txt"), "fov:90");
         var v2 = Publish("2", ("pack/mods/a.jar", "a2"), ("pack/options.txt", "fov:80"));

@@ -14,7 +14,7 @@ public class ServersTests
         var cache = Path.Combine(Temp.Dir("manifest"), "manifest.json");
         var link = "https://disk.yandex.ru/d/manifest-" + Guid.NewGuid().ToString("N")[..6];
         var file = Servers.Put(link, """
-            {"project": {"name": "T.S.O.D"}, "packs": {"main": {"name": "Основа", "minecraft": "1.20.1"}},
+            {"project": {"name": "T.S.O.D"}, "packs": {"Main": {"name": "Основа", "minecraft": "1.20.1"}},
              "servers": [{"id": "daxania", "name": "Даксания", "address": "play.example", "pack": "main"}],
              "news": [{"id": "n1", "title": "Открытие"}]}
             """);
