@@ -59,7 +59,7 @@ public sealed class PackInstaller
     {
         var source = pack.Source ?? throw new InvalidOperationException("У сборки нет архива");
         var marker = ReadMarker(instance);
-        var drift = marker is null || !marker.Names(source) ? "установлена другая версия" : StrictDrift(marker, pack, instance);
+        var drift = marker is null || !marker.Names(source) ? "установлена другая версия" : await StrictDriftAsync(marker, pack, instance, ct).ConfigureAwait(false);
         if (drift is null) return;
         Log.Info($"Сборка {packId} разошлась с опубликованной ({drift}), восстанавливаю");
         reopen();
@@ -68,16 +68,13 @@ public sealed class PackInstaller
         complete();
     }
 
-    private static string? StrictDrift(Marker marker, PackInfo pack, string instance)
+    private static async Task<string?> StrictDriftAsync(Marker marker, PackInfo pack, string instance, CancellationToken ct)
     {
         if (pack.StrictPaths.Count == 0) return null;
-        foreach (var (relative, sha1) in marker.Files.Where(f => Under(pack.StrictPaths, f.Key) && !Under(pack.Exclude, f.Key)))
-        {
-            var file = Fs.SafeCombine(instance, relative);
-            if (!File.Exists(file)) return "нет " + relative;
-            using var stream = File.OpenRead(file);
-            if (!Convert.ToHexString(SHA1.HashData(stream)).Equals(sha1, StringComparison.OrdinalIgnoreCase)) return "изменён " + relative;
-        }
+        var strict = marker.Files.Where(f => Under(pack.StrictPaths, f.Key) && !Under(pack.Exclude, f.Key))
+            .Select(f => new DownloadItem("", Fs.SafeCombine(instance, f.Key)) { Sha1 = f.Value });
+        if ((await Downloader.SelectMissingAsync(strict, true, ct).ConfigureAwait(false)).FirstOrDefault() is { } changed)
+            return "изменён или удалён " + Path.GetRelativePath(instance, changed.Path);
         return FilesUnder(instance, pack.StrictPaths).FirstOrDefault(f => !marker.Files.ContainsKey(f) && !Under(pack.Exclude, f)) is { } extra
             ? "лишний " + extra
             : null;
