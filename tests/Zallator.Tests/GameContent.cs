@@ -109,13 +109,12 @@ public sealed class GameContent
         var game = await service.PrepareAsync(manifest, manifest.Servers[0], options, progress is null ? null : progress.Add, default);
         GiveRunBits(service);
         using var session = await service.LaunchAsync(game, options, default);
-        var output = new List<string>();
         var exited = new TaskCompletionSource<int>();
-        session.Output += line => { lock (output) output.Add(line); };
         session.Exited += code => exited.TrySetResult(code);
-        if (session.Process.HasExited) session.Process.WaitForExit();
+        if (session.Process.HasExited) exited.TrySetResult(session.Process.ExitCode);
         var code = await exited.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        lock (output) return (game, output.ToList(), code);
+        session.Process.WaitForExit();
+        return (game, session.Tail().ToList(), code);
     }
 
     /// <summary>Prepares the vanilla pack, so that the runtime's java.exe runs Forge's processors.</summary>

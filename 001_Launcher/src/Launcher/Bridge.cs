@@ -147,8 +147,9 @@ internal sealed class Bridge
         {
             var prepared = await game.PrepareAsync(manifest, server, options, snapshot => Post(new { type = "progress", snapshot }), cts.Token);
             var started = session = await game.LaunchAsync(prepared, options, cts.Token);
-            started.Exited += code => OnExited(started, code);
             Post(new { type = "state", state = "running", server = server.Id });
+            started.Exited += code => OnExited(started, code);
+            if (started.Process.HasExited) OnExited(started, started.Process.ExitCode);
             if (settings.AfterLaunch == "close") Ui(form.Close);
             else if (settings.AfterLaunch == "hide" && await started.WaitForWindowAsync(TimeSpan.FromMinutes(3), CancellationToken.None) && session == started)
                 Ui(() => { hidden = true; form.HideToBackground(); });
@@ -171,7 +172,8 @@ internal sealed class Bridge
 
     private void OnExited(GameSession exited, int code)
     {
-        session = null;
+        // Игра могла выйти ещё до подписки на Exited: тогда здесь побывают оба пути, отвечает первый.
+        if (Interlocked.CompareExchange(ref session, null, exited) != exited) return;
         var failed = code != 0 && !exited.KilledByUser;
         Post(new
         {
@@ -181,7 +183,7 @@ internal sealed class Bridge
             tail = failed ? exited.Tail().TakeLast(40).ToList() : [],
         });
         Post(new { type = "state", state = "idle" });
-        exited.Dispose();
+        Ui(exited.Dispose);
         if (hidden) Ui(() => { hidden = false; form.RestoreFromBackground(); });
     }
 
