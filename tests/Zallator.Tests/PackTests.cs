@@ -14,7 +14,7 @@ public class PackTests
     public async Task PackArchiveBehindYandexLinkAndExtraFileAreInstalledAndKeptCurrent()
     {
         var content = new GameContent();
-        var extra = GameContent.Put("https://files.example/skins/skin.png", "skin");
+        var extra = GameContent.Put("https://files.example/mods/big-mod.jar", "big");
         LauncherManifest Publish(string version, params (string, string)[] files)
         {
             var zip = GameContent.Zip(files);
@@ -22,22 +22,27 @@ public class PackTests
             return GameContent.Manifest($$"""
                 {"name": "Сборка", "minecraft": "{{GameContent.Minecraft}}", "downloadSizeHint": 1000000,
                  "source": {"url": "https://disk.yandex.ru/d/pack-{{version}}", "version": "{{version}}", "size": {{zip.Length}}, "sha256": "{{Sha256(zip)}}"},
-                 "managedDirs": ["mods"], "exclude": ["options.txt"],
-                 "extraFiles": [{"path": "skins/skin.png", "url": "{{extra.Url}}", "sha1": "{{extra.Sha1}}", "size": {{extra.Size}}}]}
+                 "managedDirs": ["mods"], "strictPaths": ["config/strict"], "exclude": ["options.txt"],
+                 "extraFiles": [{"path": "mods/big-mod.jar", "url": "{{extra.Url}}", "sha1": "{{extra.Sha1}}", "size": {{extra.Size}}}]}
                 """);
         }
         var service = new GameService(new GamePaths(content.Root));
         var options = new PlayOptions { Nickname = "Steve" };
-        var v1 = Publish("1", ("pack/mods/a.jar", "a"), ("pack/mods/b.jar", "b"), ("pack/options.txt", "fov:70"));
+        var v1 = Publish("1", ("pack/mods/a.jar", "a"), ("pack/mods/b.jar", "b"), ("pack/options.txt", "fov:70"), ("pack/config/strict/s.cfg", "s"));
         Assert.False(service.IsReady(v1, v1.Servers[0]));
 
         var game = await service.PrepareAsync(v1, v1.Servers[0], options, null, default);
         string Read(string path) => File.ReadAllText(Path.Combine(game.InstanceDir, path));
-        Assert.Equal(("a", "b", "fov:70", "skin"), (Read("mods/a.jar"), Read("mods/b.jar"), Read("options.txt"), Read("skins/skin.png")));
+        Assert.Equal(("a", "b", "fov:70", "big"), (Read("mods/a.jar"), Read("mods/b.jar"), Read("options.txt"), Read("mods/big-mod.jar")));
         Assert.True(service.IsReady(v1, v1.Servers[0]));
         Assert.Equal(v1.Packs["main"].Source!.Size, service.CacheSize());
         service.ClearCache();
         Assert.Equal(0, service.CacheSize());
+
+        // A strict file changed by hand is restored before launch, and the pack's extra file in mods stays.
+        File.WriteAllText(Path.Combine(game.InstanceDir, "config", "strict", "s.cfg"), "changed");
+        await service.PrepareAsync(v1, v1.Servers[0], options, null, default);
+        Assert.Equal(("s", "big"), (Read("config/strict/s.cfg"), Read("mods/big-mod.jar")));
 
         File.WriteAllText(Path.Combine(game.InstanceDir, "options.txt"), "fov:90");
         var v2 = Publish("2", ("pack/mods/a.jar", "a2"), ("pack/options.txt", "fov:80"));

@@ -71,11 +71,11 @@ public sealed class PackInstaller
     private static async Task<string?> StrictDriftAsync(Marker marker, PackInfo pack, string instance, CancellationToken ct)
     {
         if (pack.StrictPaths.Count == 0) return null;
-        var strict = marker.Files.Where(f => Under(pack.StrictPaths, f.Key) && !Under(pack.Exclude, f.Key))
+        var strict = marker.Files.Where(f => Under(pack.StrictPaths, f.Key) && !Kept(pack, f.Key))
             .Select(f => new DownloadItem("", Fs.SafeCombine(instance, f.Key)) { Sha1 = f.Value });
         if ((await Downloader.SelectMissingAsync(strict, true, ct).ConfigureAwait(false)).FirstOrDefault() is { } changed)
             return "изменён или удалён " + Path.GetRelativePath(instance, changed.Path);
-        return FilesUnder(instance, pack.StrictPaths).FirstOrDefault(f => !marker.Files.ContainsKey(f) && !Under(pack.Exclude, f)) is { } extra
+        return FilesUnder(instance, pack.StrictPaths).FirstOrDefault(f => !marker.Files.ContainsKey(f) && !Kept(pack, f)) is { } extra
             ? "лишний " + extra
             : null;
     }
@@ -102,7 +102,7 @@ public sealed class PackInstaller
     /// <summary>
     /// Распаковка по правилам: StripRoot срезает единственную верхнюю папку; Exclude, раз появившись, не
     /// перезаписываются; KeepIfExists пишутся, только если их нет; в ManagedDirs и StrictPaths удаляется то,
-    /// чего в сборке больше нет (кроме Exclude).
+    /// чего в сборке больше нет (кроме Exclude и отдельных файлов сборки).
     /// </summary>
     private static void Install(string archive, PackInfo pack, string instance, StageReporter reporter)
     {
@@ -138,7 +138,7 @@ public sealed class PackInstaller
         }
 
         foreach (var relative in FilesUnder(instance, pack.ManagedDirs.Concat(pack.StrictPaths)).ToList())
-            if (!files.ContainsKey(relative) && !Under(pack.Exclude, relative))
+            if (!files.ContainsKey(relative) && !Kept(pack, relative))
                 File.Delete(Fs.SafeCombine(instance, relative));
 
         var source = pack.Source;
@@ -148,6 +148,9 @@ public sealed class PackInstaller
         });
         Log.Info($"Сборка распакована: {files.Count} файлов в {instance}");
     }
+
+    /// <summary>Exclude и отдельные файлы сборки: их не удаляют и не считают лишними.</summary>
+    private static bool Kept(PackInfo pack, string relative) => Under(pack.Exclude.Concat(pack.ExtraFiles.Select(f => f.Path)), relative);
 
     /// <summary>Путь — это правило или лежит в его папке; пути с '/', без учёта регистра.</summary>
     private static bool Under(IEnumerable<string> rules, string relative)
