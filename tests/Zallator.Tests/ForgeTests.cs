@@ -8,8 +8,8 @@ namespace Zallator.Tests;
 
 public class ForgeTests
 {
-    /// <summary>A processor compiled here with javac: copies its input to its output, or fails on "fail".</summary>
-    private static readonly Lazy<byte[]> ProcessorClass = new(() =>
+    /// <summary>A processor jar, compiled here with javac once: copies its input to its output, or fails on "fail".</summary>
+    private static readonly Lazy<byte[]> ProcessorJar = new(() =>
     {
         var dir = Temp.Dir("javac");
         File.WriteAllText(Path.Combine(dir, "Gen.java"), """
@@ -24,20 +24,20 @@ public class ForgeTests
             """);
         using var javac = Process.Start("javac", ["-d", dir, Path.Combine(dir, "Gen.java")]);
         javac.WaitForExit();
-        return File.ReadAllBytes(Path.Combine(dir, "Gen.class"));
-    });
-
-    /// <summary>Publishes Forge's installer for this version: one client processor making the "client" library.</summary>
-    private static void PublishInstaller(GameContent content, string forge, string made = "client", string mode = "ok")
-    {
-        var full = GameContent.Minecraft + "-" + forge;
         var jar = new MemoryStream();
         using (var zip = new ZipArchive(jar, ZipArchiveMode.Create, true))
         {
             using (var writer = new StreamWriter(zip.CreateEntry("META-INF/MANIFEST.MF").Open())) writer.Write("Manifest-Version: 1.0\nMain-Class: Gen\n");
-            using (var stream = zip.CreateEntry("Gen.class").Open()) stream.Write(ProcessorClass.Value);
+            using (var stream = zip.CreateEntry("Gen.class").Open()) stream.Write(File.ReadAllBytes(Path.Combine(dir, "Gen.class")));
         }
-        var processor = GameContent.Put("https://maven.minecraftforge.net/test/gen/1.0/gen-1.0.jar", jar.ToArray());
+        return jar.ToArray();
+    });
+
+    /// <summary>Publishes Forge's installer for this version: one client processor making the "client" library.</summary>
+    private static void PublishInstaller(GameContent content, string forge, string made = "client", string mode = "ok", string? expected = null)
+    {
+        var full = GameContent.Minecraft + "-" + forge;
+        var processor = GameContent.Put("https://maven.minecraftforge.net/test/gen/1.0/gen-1.0.jar", ProcessorJar.Value);
         var fmlloader = GameContent.Put($"https://maven.minecraftforge.net/net/minecraftforge/fmlloader/{full}/fmlloader-{full}.jar", GameContent.Zip(("Fml.class", "fml")));
         var clientSha1 = content.Version["downloads"]!["client"]!["sha1"]!.GetValue<string>();
         var profile = new JsonObject
@@ -54,7 +54,7 @@ public class ForgeTests
                 ["sides"] = new JsonArray("client"),
                 ["jar"] = "test:gen:1.0",
                 ["args"] = new JsonArray("{MINECRAFT_JAR}", "{PATCHED}", "{MODE}"),
-                ["outputs"] = new JsonObject { ["{PATCHED}"] = $"'{clientSha1}'" },
+                ["outputs"] = new JsonObject { ["{PATCHED}"] = $"'{expected ?? clientSha1}'" },
             }),
         };
         var version = new JsonObject
@@ -110,6 +110,7 @@ public class ForgeTests
         await GameContent.InstallRuntimeAsync(service);
         PublishInstaller(content, "47.4.1", made: "other");
         PublishInstaller(content, "47.4.2", mode: "fail");
+        PublishInstaller(content, "47.4.3", expected: new string('0', 40));
 
         var missing = GameContent.Manifest(Pack("47.4.1"));
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.PrepareAsync(missing, missing.Servers[0], new PlayOptions { Nickname = "Steve" }, null, default));
@@ -118,6 +119,11 @@ public class ForgeTests
         var failing = GameContent.Manifest(Pack("47.4.2"));
         var failed = await Assert.ThrowsAsync<GameSetupException>(() => service.PrepareAsync(failing, failing.Servers[0], new PlayOptions { Nickname = "Steve" }, null, default));
         Assert.Contains("Gen: cannot patch", failed.Message);
+
+        // An output that is not the profile's is refused, and refused again on the next try.
+        var wrong = GameContent.Manifest(Pack("47.4.3"));
+        for (var attempt = 0; attempt < 2; attempt++)
+            Assert.EndsWith("не совпал с ожидаемым.", (await Assert.ThrowsAsync<GameSetupException>(() => service.PrepareAsync(wrong, wrong.Servers[0], new PlayOptions { Nickname = "Steve" }, null, default))).Message);
 
         var instance = Temp.Dir("fml");
         Directory.CreateDirectory(Path.Combine(instance, "config"));
