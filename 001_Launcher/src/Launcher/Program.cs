@@ -14,11 +14,11 @@ internal static class Program
         // Без кодовых страниц Windows Encoding.GetEncoding(ANSICodePage) в проверке папки игры всегда падает.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         Log.Open(Path.Combine(LauncherSettings.Directory, "launcher.log"));
+        var settings = LauncherSettings.Load();
         Log.Info("Запуск " + MainForm.AppTitle + " " + Application.ProductVersion);
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        var settings = LauncherSettings.Load();
         Application.Run(new MainForm(settings, args));
     }
 }

@@ -2,7 +2,7 @@ namespace Zallator.Core;
 
 /// <summary>
 /// Журнал лаунчера: строки с временем дописываются в файл, который программа открывает при старте.
-/// До Open строки никуда не пишутся.
+/// До Open строки никуда не пишутся; папку файла создаёт первая строка, не Open — лаунчер успевает перенести старую папку.
 /// </summary>
 public static class Log
 {
@@ -11,7 +11,6 @@ public static class Log
 
     public static void Open(string file)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
         path = file;
     }
 
@@ -28,6 +27,7 @@ public static class Log
         {
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
                 File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }

@@ -56,7 +56,7 @@ function renderServers() {
   const list = $('server-list');
   list.replaceChildren();
   for (const s of m.servers.filter(s => s.enabled && (!region || s.region === region))) {
-    const pack = m.packs[s.pack] || {};
+    const pack = m.packs[Object.keys(m.packs).find(k => k.toLowerCase() === s.pack.toLowerCase())] || {};
     const card = el('div', 'card' + (s.id === state.selected ? ' selected' : '') + (playable(s) ? '' : ' off'));
     card.append(el('h3', '', s.name));
     if (s.subtitle) card.append(el('div', 'muted', s.subtitle));
