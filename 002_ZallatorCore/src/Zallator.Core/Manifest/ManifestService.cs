@@ -54,7 +54,11 @@ public sealed class ManifestService
                     : url;
                 var json = await Http.GetStringAsync(fetchUrl, ct, TimeSpan.FromSeconds(12)).ConfigureAwait(false);
                 var manifest = Parse(json);
-                Fs.WriteAllTextAtomic(cachePath, json);
+                try { Fs.WriteAllTextAtomic(cachePath, json); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    Log.Warn("Не удалось сохранить манифест: " + ex.Message);
+                }
                 Log.Info("Манифест загружен: " + Http.Shorten(url));
                 return new ManifestResult(manifest, "remote", null);
             }

@@ -121,7 +121,8 @@ public sealed class PackInstaller
             var relative = entry.FullName[prefix.Length..];
             var target = Fs.SafeCombine(instance, relative);
             var keep = File.Exists(target) && (Under(pack.Exclude, relative) || Under(pack.KeepIfExists, relative));
-            using var input = entry.Open();
+            // Оставленный файл метка называет таким, каков он на диске: иначе StrictPaths каждый раз видели бы его изменённым.
+            using var input = keep ? File.OpenRead(target) : entry.Open();
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             using (var output = keep ? Stream.Null : File.Create(target))

@@ -46,8 +46,16 @@ public sealed class GameSession : IDisposable
         process.ErrorDataReceived += (_, e) => session.OnLine(e.Data);
         process.Exited += (_, _) => session.OnExited();
         Log.Info("Запуск игры: " + LaunchBuilder.Describe(psi));
-        if (!process.Start())
-            throw new InvalidOperationException("Не удалось запустить игру");
+        try
+        {
+            if (!process.Start())
+                throw new InvalidOperationException("Не удалось запустить игру");
+        }
+        catch
+        {
+            session.Dispose();
+            throw;
+        }
         if (psi.RedirectStandardInput)
         {
             try
