@@ -200,7 +200,10 @@ internal sealed class MainForm : Form
         core.ProcessFailed += (_, a) =>
         {
             Log.Warn($"Процесс WebView2 упал: {a.ProcessFailedKind}");
-            if (a.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited or CoreWebView2ProcessFailedKind.RenderProcessExited or CoreWebView2ProcessFailedKind.RenderProcessUnresponsive)
+            // С процессом браузера закрыт и CoreWebView2: WebView2 создаётся заново — перезапуском лаунчера.
+            if (a.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited)
+                BeginInvoke(Application.Restart);
+            else if (a.ProcessFailedKind is CoreWebView2ProcessFailedKind.RenderProcessExited or CoreWebView2ProcessFailedKind.RenderProcessUnresponsive)
                 core.Reload();
         };
 
