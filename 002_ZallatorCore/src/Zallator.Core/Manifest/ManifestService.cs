@@ -54,11 +54,7 @@ public sealed class ManifestService
                     : url;
                 var json = await Http.GetStringAsync(fetchUrl, ct, TimeSpan.FromSeconds(12)).ConfigureAwait(false);
                 var manifest = Parse(json);
-                try { Fs.WriteAllTextAtomic(cachePath, json); }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                {
-                    Log.Warn("Не удалось сохранить манифест: " + ex.Message);
-                }
+                Fs.TryWriteAllTextAtomic(cachePath, json);
                 Log.Info("Манифест загружен: " + Http.Shorten(url));
                 return new ManifestResult(manifest, "remote", null);
             }
