@@ -9,7 +9,7 @@ namespace Zallator.Tests;
 public class LauncherTests
 {
     private static string Launcher([CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "001_Launcher", "src", "Launcher"));
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "src", "Launcher"));
 
     [Fact]
     public void AutoMemoryEmbeddedFilesAndManifestFollowTheirRules()
