@@ -157,7 +157,7 @@ public static partial class LaunchBuilder
             foreach (var a in legacy.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 args.Add(Substitute(a, values));
         }
-        if (quickplay == false && string.IsNullOrWhiteSpace(r.ServerHost) == false)
+        if (!quickplay && !string.IsNullOrWhiteSpace(r.ServerHost))
         {
             args.Add("--server");
             args.Add(r.ServerHost!);
@@ -171,11 +171,11 @@ public static partial class LaunchBuilder
     /// <summary>Системные свойства authlib для стороннего auth-хоста.</summary>
     public static IReadOnlyList<string> AuthJvmArgs(string sessionUrl)
     {
-        var r = sessionUrl.TrimEnd('/');
-        return ["-Dminecraft.api.auth.host=" + r + "/auth",
-            "-Dminecraft.api.account.host=" + r + "/account",
-            "-Dminecraft.api.session.host=" + r,
-            "-Dminecraft.api.services.host=" + r + "/services"];
+        var url = sessionUrl.TrimEnd('/');
+        return ["-Dminecraft.api.auth.host=" + url + "/auth",
+            "-Dminecraft.api.account.host=" + url + "/account",
+            "-Dminecraft.api.session.host=" + url,
+            "-Dminecraft.api.services.host=" + url + "/services"];
     }
 
     public static string BuildClasspath(ResolvedVersion v, GamePaths paths)

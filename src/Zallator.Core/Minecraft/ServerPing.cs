@@ -69,11 +69,11 @@ public static class ServerPing
             // сбой здесь не валит опрос.
             try
             {
-                var npayload = new byte[9];
-                npayload[0] = 0x01;
-                BinaryPrimitives.WriteInt64BigEndian(npayload.AsSpan(1), Environment.TickCount64);
+                var payload = new byte[9];
+                payload[0] = 0x01;
+                BinaryPrimitives.WriteInt64BigEndian(payload.AsSpan(1), Environment.TickCount64);
                 var rtt = System.Diagnostics.Stopwatch.StartNew();
-                await SendPacketAsync(stream, npayload, cts.Token).ConfigureAwait(false);
+                await SendPacketAsync(stream, payload, cts.Token).ConfigureAwait(false);
                 await ReadPacketAsync(stream, cts.Token).ConfigureAwait(false);
                 pingRtt = rtt.ElapsedMilliseconds;
             }
