@@ -134,8 +134,7 @@ internal sealed class MainForm : Form
         var area = Screen.FromPoint(Cursor.Position).WorkingArea;
         var width = (int)Math.Round(DesignSize.Width * scale);
         var height = (int)Math.Round(DesignSize.Height * scale);
-        var maxFit = 0.96;
-        width = Math.Min(width, (int)(area.Width * maxFit));
+        width = Math.Min(width, (int)(area.Width * 0.96));
         height = Math.Min(height, (int)(area.Height * 0.94));
         width = Math.Max(width, Math.Min((int)(MinimumDesignSize.Width * scale), area.Width));
         height = Math.Max(height, Math.Min((int)(MinimumDesignSize.Height * scale), area.Height));

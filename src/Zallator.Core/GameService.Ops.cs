@@ -30,8 +30,8 @@ public sealed partial class GameService
 
 	public bool IsReady(LauncherManifest manifest, ServerInfo server)
 	{
-		return manifest.Packs.TryGetValue(server.Pack, out var pack) && (Horizon.HorizonRunner.IsHorizon(pack)
-				? PackInstaller.IsInstalled(InstanceDir(server.Pack)) && Horizon.HorizonRunner.LooksPrepared(InstanceDir(server.Pack))
+		return manifest.Packs.TryGetValue(server.Pack, out var pack) && (HorizonRunner.IsHorizon(pack)
+				? PackInstaller.IsInstalled(InstanceDir(server.Pack)) && HorizonRunner.LooksPrepared(InstanceDir(server.Pack))
 				: !((pack.Source is not null && !PackInstaller.IsInstalled(InstanceDir(server.Pack))) || !versions.IsInstalled(LoaderVersion()) || !Directory.Exists(Paths.Runtime)));
 
 		string LoaderVersion() => pack.Loader is { Type: "forge" } cfg ? ForgeInstaller.VersionId(pack.Minecraft, cfg.Version) : pack.Minecraft;
@@ -42,7 +42,7 @@ public sealed partial class GameService
 		if (!manifest.Packs.TryGetValue(server.Pack, out var pack))
 			throw new InvalidOperationException($"Для сервера «{server.Name}» не настроена сборка.");
 		if (PackRules.NeedsLicense(pack)) await EnsureLicenseAsync(server, options, ct).ConfigureAwait(false);
-		if (Horizon.HorizonRunner.IsHorizon(pack)) return await PrepareHorizonAsync(manifest, server, pack, options, onProgress, ct).ConfigureAwait(false);
+		if (HorizonRunner.IsHorizon(pack)) return await PrepareHorizonAsync(manifest, server, pack, options, onProgress, ct).ConfigureAwait(false);
 		var isForge = pack.Loader is not null && pack.Loader.Type.Equals("forge", StringComparison.OrdinalIgnoreCase);
 		var knownLoader = pack.Loader is null || isForge || pack.Loader.Type.Equals("vanilla", StringComparison.OrdinalIgnoreCase);
 		if (!knownLoader) throw new NotSupportedException($"Загрузчик «{pack.Loader!.Type}» пока не поддерживается.");
@@ -132,7 +132,7 @@ public sealed partial class GameService
 
 	public async Task<GameSession> LaunchAsync(PreparedGame game, PlayOptions options, CancellationToken ct)
 	{
-		if (Horizon.HorizonRunner.IsHorizon(game.Pack)) return await LaunchHorizonAsync(game, options, ct).ConfigureAwait(false);
+		if (HorizonRunner.IsHorizon(game.Pack)) return await LaunchHorizonAsync(game, options, ct).ConfigureAwait(false);
 		ct.ThrowIfCancellationRequested();
 		var request = new LaunchRequest
 		{
