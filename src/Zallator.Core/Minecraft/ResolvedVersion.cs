@@ -17,7 +17,7 @@ public sealed class ResolvedVersion
     public FileRef? ClientJar { get; init; }
 
     public required string MainClass { get; init; }
-    /// <summary>minecraftArguments 1.12 и ниже: агрументы игры одной строкой с ${...} плейсхолдерами</summary>
+    /// <summary>minecraftArguments 1.12 и ниже: аргументы игры одной строкой с ${...} плейсхолдерами</summary>
     public string? LegacyArguments { get; init; }
 
     public string? AssetsId { get; init; }
